@@ -22,7 +22,7 @@ namespace RentaFen
     static class Package
     {
         public const string Version = "0.29.11";
-        public const string Hash = "f6f40f3bdd1a13b5e609953ec3b6aac9a821b934be5f71b0c452a36504f8db2c";
+        public const string Hash = "3edfc0031fba3cb2773e50db6f926e54f920aed7d307cb40d24bba5484e50221";
         public const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Dradanor";
         const string LinkProtocol = @"Software\Classes\dradanor";
         public static string Inside(string root, string relative)
@@ -36,7 +36,7 @@ namespace RentaFen
             // Appending a separator before the prefix test keeps a sibling such as "C:\AppX" from
             // passing for root "C:\App"; the root itself never passes, so a relative path that
             // resolves back to the root is rejected.
-            if (!p.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
+            if (!p.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("Caminho fora da pasta do aplicativo.");
             return p;
         }
@@ -304,7 +304,7 @@ namespace RentaFen
         }
         public static void Shortcut(string file, string target)
         {
-            var shellType = Type.GetTypeFromProgID("WScript.Shell");
+            var shellType = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
             var shell = Activator.CreateInstance(shellType);
             var link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file });
             var type = link.GetType();
@@ -316,7 +316,7 @@ namespace RentaFen
                 type.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { Path.Combine(target, @"resources\app\desktop\assets\dradanor.ico") });
                 type.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
             }
-            finally { Marshal.ReleaseComObject(link); Marshal.ReleaseComObject(shell); }
+            finally { if (Marshal.IsComObject(link)) Marshal.ReleaseComObject(link); if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell); }
         }
         public static void Launch(string target)
         {
@@ -398,7 +398,7 @@ namespace RentaFen
 
     static class Program
     {
-        static int AutoUpdate(string config, bool test)
+        internal static int AutoUpdate(string config, bool test)
         {
             var json = File.ReadAllText(config, Encoding.UTF8);
             var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
