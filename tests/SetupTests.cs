@@ -113,7 +113,7 @@ namespace RentaFen
 
             var newer = Installed();
             File.WriteAllText(Path.Combine(newer, "resources", "app", "package.json"), "{\"name\":\"dradanor\",\"version\":\"0.30.0\"}");
-            Assert.Equal("Já existe uma versão mais recente instalada.", Assert.Throws<Exception>(() => Package.Install(newer, null, newer + "-links", false, _ => { })).Message);
+            Assert.Equal("Já existe uma versão mais recente instalada.", Assert.Throws<Exception>(() => Installed(newer)).Message);
         }
 
         [Fact]
