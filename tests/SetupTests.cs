@@ -88,7 +88,7 @@ namespace RentaFen
             using (var file = File.OpenRead(typeof(SetupWindow).Assembly.Location)) using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "");
             Assert.Equal(0, AutoUpdate(target, hash));
             Assert.NotEqual("antigo", File.ReadAllText(app));
-            Assert.Contains(Directory.GetDirectories(Path.Combine(target, "dados", "updates"), "install-*"), d => File.ReadAllText(Path.Combine(d, "backup", "Dradanor.exe")) == "antigo");
+            Assert.Contains("antigo", Directory.GetDirectories(Path.Combine(target, "dados", "updates"), "install-*").Select(d => Path.Combine(d, "backup", "Dradanor.exe")).Where(File.Exists).Select(File.ReadAllText));
             Assert.False(File.Exists(Path.Combine(target, "dados", "updates", "auto-update-failed.json")));
             Assert.True(File.Exists(target + "-links/Dradanor.lnk"));
         }
