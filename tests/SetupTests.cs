@@ -46,14 +46,20 @@ namespace RentaFen
         [Fact]
         public void UninstallRemovesTheManifestAndKeepsData()
         {
-            var target = Folder();
+            var target = Folder(); var other = Folder();
+            var startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dradanor", "Dradanor.lnk");
             Package.Install(target, null, Desktop, true, _ => { });
+            Package.Install(other, null, Desktop, true, _ => { });
             File.WriteAllText(Path.Combine(target, "dados", "perfil.txt"), "usuário");
             Package.Uninstall(target, Desktop, true);
             Assert.Equal(new[] { "dados", "servidor.json" }, Directory.GetFileSystemEntries(target).Select(Path.GetFileName).OrderBy(n => n));
             Assert.True(File.Exists(Path.Combine(target, "dados", "perfil.txt")));
+            using (var key = Registry.CurrentUser.OpenSubKey(Package.Key)) Assert.Equal(other, key.GetValue("InstallLocation"));
+            Assert.True(File.Exists(startMenu));
+
+            Package.Uninstall(other, Desktop, true);
             Assert.False(File.Exists(Path.Combine(Desktop, "Dradanor.lnk")));
-            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dradanor", "Dradanor.lnk")));
+            Assert.False(File.Exists(startMenu));
             Assert.Null(Registry.CurrentUser.OpenSubKey(Package.Key));
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\dradanor"));
         }
@@ -110,6 +116,9 @@ namespace RentaFen
             Directory.CreateDirectory(foreign);
             File.WriteAllText(Path.Combine(foreign, "outro.txt"), "");
             Assert.Equal("A pasta de destino não pertence ao Dradanor.", Assert.Throws<Exception>(() => Installed(foreign)).Message);
+            var target = Folder();
+            Assert.Equal("Selecione uma pasta válida do Dradanor.", Assert.Throws<Exception>(() => Package.Install(target, foreign, target + "-links", false, _ => { })).Message);
+            Assert.Empty(Directory.GetDirectories(Path.GetDirectoryName(target), "Dradanor.stage-*"));
 
             var newer = Installed();
             File.WriteAllText(Path.Combine(newer, "resources", "app", "package.json"), "{\"name\":\"dradanor\",\"version\":\"0.30.0\"}");

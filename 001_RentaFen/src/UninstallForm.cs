@@ -182,108 +182,114 @@ namespace RentaFen
             // and File.Move calls are renames rather than copies.
             string stageRoot = target + ".stage-" + Guid.NewGuid().ToString("N");
             string payload = Path.Combine(stageRoot, "payload"), data = Path.Combine(stageRoot, "imported-data");
-            Directory.CreateDirectory(payload);
-            Extract(payload, progress);
-            // A "dados" folder that holds only "updates" does not count as user data, so an import
-            // may still proceed.
-            bool hadData = Directory.Exists(Path.Combine(target, "dados")) && Directory.EnumerateFileSystemEntries(Path.Combine(target, "dados")).Any(p => Path.GetFileName(p) != "updates");
-            if (!string.IsNullOrWhiteSpace(import))
+            try
             {
-                import = Path.GetFullPath(import).TrimEnd('\\');
-                if (string.Equals(target, import, StringComparison.OrdinalIgnoreCase)) throw new Exception("Escolha a pasta antiga, diferente da instalação nova.");
-                CheckApp(import); Closed(import);
-                // Import refuses to run over existing data rather than merge with it.
-                if (hadData) throw new Exception("Esta instalação já possui dados. A importação foi cancelada para não sobrescrevê-los.");
-                progress("Copiando dados do portátil, sem alterar a pasta antiga…");
-                var from = Path.Combine(import, "dados");
-                if (Directory.Exists(from))
+                Directory.CreateDirectory(payload);
+                Extract(payload, progress);
+                // A "dados" folder that holds only "updates" does not count as user data, so an import
+                // may still proceed.
+                bool hadData = Directory.Exists(Path.Combine(target, "dados")) && Directory.EnumerateFileSystemEntries(Path.Combine(target, "dados")).Any(p => Path.GetFileName(p) != "updates");
+                if (!string.IsNullOrWhiteSpace(import))
                 {
-                    if ((File.GetAttributes(from) & FileAttributes.ReparsePoint) != 0) throw new IOException("A pasta de dados não pode ser um link.");
-                    Directory.CreateDirectory(data);
-                    foreach (var sub in Directory.GetFileSystemEntries(from)) if (!Path.GetFileName(sub).Equals("updates", StringComparison.OrdinalIgnoreCase))
+                    import = Path.GetFullPath(import).TrimEnd('\\');
+                    if (string.Equals(target, import, StringComparison.OrdinalIgnoreCase)) throw new Exception("Escolha a pasta antiga, diferente da instalação nova.");
+                    CheckApp(import); Closed(import);
+                    // Import refuses to run over existing data rather than merge with it.
+                    if (hadData) throw new Exception("Esta instalação já possui dados. A importação foi cancelada para não sobrescrevê-los.");
+                    progress("Copiando dados do portátil, sem alterar a pasta antiga…");
+                    var from = Path.Combine(import, "dados");
+                    if (Directory.Exists(from))
                     {
-                        var destination = Path.Combine(data, Path.GetFileName(sub));
-                        if (Directory.Exists(sub)) CopyData(sub, destination);
-                        else { if ((File.GetAttributes(sub) & FileAttributes.ReparsePoint) != 0) throw new IOException("Link de arquivo não permitido."); File.Copy(sub, destination); }
+                        if ((File.GetAttributes(from) & FileAttributes.ReparsePoint) != 0) throw new IOException("A pasta de dados não pode ser um link.");
+                        Directory.CreateDirectory(data);
+                        foreach (var sub in Directory.GetFileSystemEntries(from)) if (!Path.GetFileName(sub).Equals("updates", StringComparison.OrdinalIgnoreCase))
+                        {
+                            var destination = Path.Combine(data, Path.GetFileName(sub));
+                            if (Directory.Exists(sub)) CopyData(sub, destination);
+                            else { if ((File.GetAttributes(sub) & FileAttributes.ReparsePoint) != 0) throw new IOException("Link de arquivo não permitido."); File.Copy(sub, destination); }
+                        }
+                    }
+                    var oldServer = Path.Combine(import, "servidor.json");
+                    // The imported server settings go into the payload with overwrite, but the install
+                    // loop still keeps any servidor.json already in the target.
+                    if (File.Exists(oldServer)) File.Copy(oldServer, Path.Combine(payload, "servidor.json"), true);
+                }
+                var uninstaller = Assembly.GetExecutingAssembly().GetManifestResourceStream("DradanorUninstaller");
+                try
+                {
+                    if (uninstaller != null) using (var output = File.Create(Path.Combine(payload, "Uninstall.exe"))) uninstaller.CopyTo(output);
+                }
+                finally { if (uninstaller != null) uninstaller.Dispose(); }
+                // The manifest is taken before the move and lists every payload file except
+                // servidor.json, so uninstall never deletes the server settings.
+                var allowedRoots = Directory.GetFiles(payload, "*", SearchOption.AllDirectories).Select(p => p.Substring(payload.Length + 1)).Where(p => p != "servidor.json").ToList();
+                Directory.CreateDirectory(target);
+                string backup = Inside(target, @"dados\updates\install-" + Guid.NewGuid().ToString("N") + "\\backup");
+                Directory.CreateDirectory(backup);
+                var moved = new List<string>(); var replaced = new List<string>(); var importPlaced = new List<string>();
+                try
+                {
+                    progress("Instalando Dradanor 0.29.11…");
+                    // Only top-level entries are moved; each replaces the whole same-named file or
+                    // folder in the target.
+                    foreach (var source in Directory.GetFileSystemEntries(payload).OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
+                    {
+                        var name = Path.GetFileName(source); var destination = Inside(target, name);
+                        if (name.Equals("dados", StringComparison.OrdinalIgnoreCase)) continue;
+                        if (name.Equals("servidor.json", StringComparison.OrdinalIgnoreCase) && File.Exists(destination)) continue;
+                        // Any existing entry is moved aside before the new one takes its place, and
+                        // each list records a step so rollback can undo it.
+                        if (Exists(destination)) { Move(destination, Inside(backup, name)); moved.Add(name); }
+                        Move(source, destination); replaced.Add(name);
+                    }
+                    if (Directory.Exists(data))
+                        foreach (var source in Directory.GetFileSystemEntries(data))
+                        {
+                            var name = Path.GetFileName(source); Move(source, Inside(Path.Combine(target, "dados"), name)); importPlaced.Add(name);
+                        }
+                }
+                catch (Exception ex)
+                {
+                    foreach (var name in importPlaced.AsEnumerable().Reverse()) Move(Inside(Path.Combine(target, "dados"), name), Inside(data, name));
+                    foreach (var name in replaced.AsEnumerable().Reverse()) Move(Inside(target, name), Inside(payload, name));
+                    foreach (var name in moved.AsEnumerable().Reverse()) Move(Inside(backup, name), Inside(target, name));
+                    throw new IOException("Não foi possível instalar. Os arquivos antigos foram restaurados. Backup: " + backup, ex);
+                }
+                // The marker and manifest are written only after every move succeeded; uninstall
+                // refuses a folder without the marker.
+                File.WriteAllText(Path.Combine(target, ".dradanor-installed"), "1");
+                allowedRoots.AddRange(new[] { ".dradanor-installed", "installed-files.txt" });
+                File.WriteAllLines(Path.Combine(target, "installed-files.txt"), allowedRoots);
+                progress("Criando atalhos…");
+                Directory.CreateDirectory(links);
+                Shortcut(Path.Combine(links, "Dradanor.lnk"), target);
+                if (registry)
+                {
+                    RegisterLink(target);
+                    string startFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dradanor");
+                    Directory.CreateDirectory(startFolder); Shortcut(Path.Combine(startFolder, "Dradanor.lnk"), target);
+                    using (var key = Registry.CurrentUser.CreateSubKey(Key))
+                    {
+                        key.SetValue("DisplayName", "Dradanor"); key.SetValue("DisplayVersion", Version); key.SetValue("Publisher", "Dradanor");
+                        key.SetValue("InstallLocation", target); key.SetValue("DisplayIcon", Path.Combine(target, "Dradanor.exe"));
+                        key.SetValue("UninstallString", "\"" + Path.Combine(target, "Uninstall.exe") + "\""); key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1);
                     }
                 }
-                var oldServer = Path.Combine(import, "servidor.json");
-                // The imported server settings go into the payload with overwrite, but the install
-                // loop still keeps any servidor.json already in the target.
-                if (File.Exists(oldServer)) File.Copy(oldServer, Path.Combine(payload, "servidor.json"), true);
+                return backup;
             }
-            var uninstaller = Assembly.GetExecutingAssembly().GetManifestResourceStream("DradanorUninstaller");
-            try
+            finally
             {
-                if (uninstaller != null) using (var output = File.Create(Path.Combine(payload, "Uninstall.exe"))) uninstaller.CopyTo(output);
-            }
-            finally { if (uninstaller != null) uninstaller.Dispose(); }
-            // The manifest is taken before the move and lists every payload file except
-            // servidor.json, so uninstall never deletes the server settings.
-            var allowedRoots = Directory.GetFiles(payload, "*", SearchOption.AllDirectories).Select(p => p.Substring(payload.Length + 1)).Where(p => p != "servidor.json").ToList();
-            Directory.CreateDirectory(target);
-            string backup = Inside(target, @"dados\updates\install-" + Guid.NewGuid().ToString("N") + "\\backup");
-            Directory.CreateDirectory(backup);
-            var moved = new List<string>(); var replaced = new List<string>(); var importPlaced = new List<string>();
-            try
-            {
-                progress("Instalando Dradanor 0.29.11…");
-                // Only top-level entries are moved; each replaces the whole same-named file or
-                // folder in the target.
-                foreach (var source in Directory.GetFileSystemEntries(payload).OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
+                // The stage is removed whether or not the install succeeded; cleanup failures are
+                // ignored so that they never hide the install's own result.
+                try
                 {
-                    var name = Path.GetFileName(source); var destination = Inside(target, name);
-                    if (name.Equals("dados", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (name.Equals("servidor.json", StringComparison.OrdinalIgnoreCase) && File.Exists(destination)) continue;
-                    // Any existing entry is moved aside before the new one takes its place, and
-                    // each list records a step so rollback can undo it.
-                    if (Exists(destination)) { Move(destination, Inside(backup, name)); moved.Add(name); }
-                    Move(source, destination); replaced.Add(name);
+                    foreach (var file in Directory.GetFiles(stageRoot, "*", SearchOption.AllDirectories)) File.Delete(file);
+                    foreach (var dir in Directory.GetDirectories(stageRoot, "*", SearchOption.AllDirectories).OrderByDescending(p => p.Length)) Directory.Delete(dir, false);
+                    Directory.Delete(stageRoot, false);
                 }
-                if (Directory.Exists(data))
-                    foreach (var source in Directory.GetFileSystemEntries(data))
-                    {
-                        var name = Path.GetFileName(source); Move(source, Inside(Path.Combine(target, "dados"), name)); importPlaced.Add(name);
-                    }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
             }
-            catch (Exception ex)
-            {
-                foreach (var name in importPlaced.AsEnumerable().Reverse()) Move(Inside(Path.Combine(target, "dados"), name), Inside(data, name));
-                foreach (var name in replaced.AsEnumerable().Reverse()) Move(Inside(target, name), Inside(payload, name));
-                foreach (var name in moved.AsEnumerable().Reverse()) Move(Inside(backup, name), Inside(target, name));
-                throw new IOException("Não foi possível instalar. Os arquivos antigos foram restaurados. Backup: " + backup, ex);
-            }
-            // The marker and manifest are written only after every move succeeded; uninstall
-            // refuses a folder without the marker.
-            File.WriteAllText(Path.Combine(target, ".dradanor-installed"), "1");
-            allowedRoots.AddRange(new[] { ".dradanor-installed", "installed-files.txt" });
-            File.WriteAllLines(Path.Combine(target, "installed-files.txt"), allowedRoots);
-            progress("Criando atalhos…");
-            Directory.CreateDirectory(links);
-            Shortcut(Path.Combine(links, "Dradanor.lnk"), target);
-            if (registry)
-            {
-                RegisterLink(target);
-                string startFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dradanor");
-                Directory.CreateDirectory(startFolder); Shortcut(Path.Combine(startFolder, "Dradanor.lnk"), target);
-                using (var key = Registry.CurrentUser.CreateSubKey(Key))
-                {
-                    key.SetValue("DisplayName", "Dradanor"); key.SetValue("DisplayVersion", Version); key.SetValue("Publisher", "Dradanor");
-                    key.SetValue("InstallLocation", target); key.SetValue("DisplayIcon", Path.Combine(target, "Dradanor.exe"));
-                    key.SetValue("UninstallString", "\"" + Path.Combine(target, "Uninstall.exe") + "\""); key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1);
-                }
-            }
-            // Stage cleanup failures are ignored because the installation is already complete at
-            // this point.
-            try
-            {
-                foreach (var file in Directory.GetFiles(stageRoot, "*", SearchOption.AllDirectories)) File.Delete(file);
-                foreach (var dir in Directory.GetDirectories(stageRoot, "*", SearchOption.AllDirectories).OrderByDescending(p => p.Length)) Directory.Delete(dir, false);
-                Directory.Delete(stageRoot, false);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-            return backup;
         }
         static void RegisterLink(string target)
         {
@@ -367,6 +373,10 @@ namespace RentaFen
             if (registry)
             {
                 UnregisterLink(target);
+                // The uninstall entry and the Start menu shortcut are kept when the entry names
+                // another installation folder.
+                using (var key = Registry.CurrentUser.OpenSubKey(Key))
+                    if (key != null && !string.Equals(key.GetValue("InstallLocation") as string, target.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) return;
                 Registry.CurrentUser.DeleteSubKeyTree(Key, false);
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dradanor");
                 if (File.Exists(Path.Combine(folder, "Dradanor.lnk"))) File.Delete(Path.Combine(folder, "Dradanor.lnk"));
