@@ -27,7 +27,7 @@ namespace RentaFen
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             Text = "Instalar Dradanor 0.29.11"; Width = 660; Height = 300; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; Font = new Font("Segoe UI", 10F);
             Label title = new Label{ Text = "Dradanor 0.29.11", Left = 24, Top = 20, Width = 580, Height = 30, Font = new Font("Segoe UI", 17F, FontStyle.Bold)};
-            Label lo = new Label{ Text = "Instalação sem administrador:\n" + target, Left = 24, Top = 64, Width = 600, Height = 48};
+            Label location = new Label{ Text = "Instalação sem administrador:\n" + target, Left = 24, Top = 64, Width = 600, Height = 48};
             run.Text = "Abrir Dradanor ao terminar"; run.Checked = true; run.SetBounds(24, 120, 580, 28);
             status.SetBounds(24, 155, 600, 35); status.Text = "Feche o Dradanor antes de instalar.";
             // One button serves both phases: before completion it starts the install, afterwards
@@ -37,7 +37,7 @@ namespace RentaFen
             sponsorBanner.SetBounds(24, 194, 602, 76); sponsorBanner.BackColor = Color.FromArgb(24, 31, 42); sponsorBanner.ForeColor = Color.FromArgb(166, 245, 215); sponsorBanner.Visible = false;
             sponsorBanner.Controls.Add(new Label { Text = "PUBLICIDADE · EXEMPLO", Left = 16, Top = 10, Width = 560, Height = 20 });
             sponsorBanner.Controls.Add(new Label { Text = "Espaço para seu patrocinador", Left = 16, Top = 34, Width = 560, Height = 27, Font = new Font(Font, FontStyle.Bold) });
-            Controls.AddRange(new Control[]{title, lo, run, status, sponsorBanner, install});
+            Controls.AddRange(new Control[]{title, location, run, status, sponsorBanner, install});
             // Closing is refused while an install thread is running, so the window cannot be torn
             // down before its queued BeginInvoke calls arrive.
             FormClosing += (s, e) => { if (busy) e.Cancel = true; };

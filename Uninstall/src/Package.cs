@@ -222,7 +222,7 @@ namespace RentaFen
                 finally { if (uninstaller != null) uninstaller.Dispose(); }
                 // The manifest is taken before the move and lists every payload file except
                 // servidor.json, so uninstall never deletes the server settings.
-                var allowedRoots = Directory.GetFiles(payload, "*", SearchOption.AllDirectories).Select(p => p.Substring(payload.Length + 1)).Where(p => p != "servidor.json").ToList();
+                var installedFiles = Directory.GetFiles(payload, "*", SearchOption.AllDirectories).Select(p => p.Substring(payload.Length + 1)).Where(p => p != "servidor.json").ToList();
                 Directory.CreateDirectory(target);
                 string backup = Inside(target, @"dados\updates\install-" + Guid.NewGuid().ToString("N") + "\\backup");
                 Directory.CreateDirectory(backup);
@@ -258,8 +258,8 @@ namespace RentaFen
                 // The marker and manifest are written only after every move succeeded; uninstall
                 // refuses a folder without the marker.
                 File.WriteAllText(Path.Combine(target, ".dradanor-installed"), "1");
-                allowedRoots.AddRange(new[] { ".dradanor-installed", "installed-files.txt" });
-                File.WriteAllLines(Path.Combine(target, "installed-files.txt"), allowedRoots);
+                installedFiles.AddRange(new[] { ".dradanor-installed", "installed-files.txt" });
+                File.WriteAllLines(Path.Combine(target, "installed-files.txt"), installedFiles);
                 progress("Criando atalhos…");
                 Directory.CreateDirectory(links);
                 Shortcut(Path.Combine(links, "Dradanor.lnk"), target);
@@ -337,7 +337,7 @@ namespace RentaFen
             target = Path.GetFullPath(target); CheckApp(target); Closed(target);
             if (!File.Exists(Path.Combine(target, ".dradanor-installed"))) throw new Exception("Instalação não identificada.");
             var recorded = File.ReadAllLines(Path.Combine(target, "installed-files.txt"));
-            var create = new HashSet<string>();
+            var folders = new HashSet<string>();
             foreach (var relative in recorded)
             {
                 var source = Inside(target, relative);
@@ -355,7 +355,7 @@ namespace RentaFen
                 if (relative.Split('\\', '/')[0].Equals("dados", StringComparison.OrdinalIgnoreCase) ||
                     relative.Equals("servidor.json", StringComparison.OrdinalIgnoreCase)) throw new Exception("Manifesto inválido: dados protegidos.");
                 var folder = Path.GetDirectoryName(source);
-                while (folder.Length > target.TrimEnd('\\').Length) { create.Add(folder); folder = Path.GetDirectoryName(folder); }
+                while (folder.Length > target.TrimEnd('\\').Length) { folders.Add(folder); folder = Path.GetDirectoryName(folder); }
             }
             // Deletion starts only after every manifest line passed validation, so a bad entry
             // leaves everything in place.
@@ -366,7 +366,7 @@ namespace RentaFen
             }
             // Longest paths first, so child folders go before parents; non-empty folders throw
             // IOException and are kept.
-            foreach (var folder in create.OrderByDescending(p => p.Length))
+            foreach (var folder in folders.OrderByDescending(p => p.Length))
                 try { Directory.Delete(folder, false); } catch (IOException) { }
             string link = Path.Combine(links, "Dradanor.lnk");
             if (File.Exists(link)) File.Delete(link);
