@@ -25,8 +25,8 @@ namespace RentaFen
         {
             completion = new InstallCompletion(() => Package.Launch(target));
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-            Text = "Instalar Dradanor 0.29.11"; Width = 660; Height = 300; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; Font = new Font("Segoe UI", 10F);
-            Label title = new Label{ Text = "Dradanor 0.29.11", Left = 24, Top = 20, Width = 580, Height = 30, Font = new Font("Segoe UI", 17F, FontStyle.Bold)};
+            Text = "Instalar Dradanor " + Package.Version; Width = 660; Height = 300; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; Font = new Font("Segoe UI", 10F);
+            Label title = new Label{ Text = "Dradanor " + Package.Version, Left = 24, Top = 20, Width = 580, Height = 30, Font = new Font("Segoe UI", 17F, FontStyle.Bold)};
             Label location = new Label{ Text = "Instalação sem administrador:\n" + target, Left = 24, Top = 64, Width = 600, Height = 48};
             run.Text = "Abrir Dradanor ao terminar"; run.Checked = true; run.SetBounds(24, 120, 580, 28);
             status.SetBounds(24, 155, 600, 35); status.Text = "Feche o Dradanor antes de instalar.";

@@ -118,7 +118,7 @@ namespace RentaFen
                 input.Position = 0;
                 using (var archive = new ZipArchive(input, ZipArchiveMode.Read))
                 {
-                    const string prefix = "Dradanor-Portatil-0.29.11/";
+                    const string prefix = "Dradanor-Portatil-" + Version + "/";
                     long total = 0; var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     if (archive.Entries.Count > 30000) throw new Exception("Pacote acima do limite.");
                     foreach (var entry in archive.Entries)
@@ -229,7 +229,7 @@ namespace RentaFen
                 var moved = new List<string>(); var replaced = new List<string>(); var importPlaced = new List<string>();
                 try
                 {
-                    progress("Instalando Dradanor 0.29.11…");
+                    progress("Instalando Dradanor " + Version + "…");
                     // Only top-level entries are moved; each replaces the whole same-named file or
                     // folder in the target.
                     foreach (var source in Directory.GetFileSystemEntries(payload).OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
