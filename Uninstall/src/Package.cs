@@ -53,8 +53,7 @@ namespace RentaFen
         static void Closed(string root)
         {
             foreach (var p in Process.GetProcessesByName("Dradanor"))
-            {
-                try
+                using (p)
                 {
                     try
                     {
@@ -68,8 +67,6 @@ namespace RentaFen
                         throw new IOException("Feche as janelas do Dradanor antes de continuar.");
                     }
                 }
-                finally { p.Dispose(); }
-            }
         }
         static bool Exists(string path) { return File.Exists(path) || Directory.Exists(path); }
         static void Move(string source, string target)
@@ -214,12 +211,8 @@ namespace RentaFen
                     // loop still keeps any servidor.json already in the target.
                     if (File.Exists(oldServer)) File.Copy(oldServer, Path.Combine(payload, "servidor.json"), true);
                 }
-                var uninstaller = Assembly.GetExecutingAssembly().GetManifestResourceStream("DradanorUninstaller");
-                try
-                {
+                using (var uninstaller = Assembly.GetExecutingAssembly().GetManifestResourceStream("DradanorUninstaller"))
                     if (uninstaller != null) using (var output = File.Create(Path.Combine(payload, "Uninstall.exe"))) uninstaller.CopyTo(output);
-                }
-                finally { if (uninstaller != null) uninstaller.Dispose(); }
                 // The manifest is taken before the move and lists every payload file except
                 // servidor.json, so uninstall never deletes the server settings.
                 var installedFiles = Directory.GetFiles(payload, "*", SearchOption.AllDirectories).Select(p => p.Substring(payload.Length + 1)).Where(p => p != "servidor.json").ToList();
@@ -432,12 +425,12 @@ namespace RentaFen
                 // config.
                 using (var file = File.OpenRead(Application.ExecutablePath)) using (var sha = SHA256.Create())
                     if (BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant() != hash.ToLowerInvariant()) throw new Exception("SHA-256 do instalador inválido.");
-                System.Threading.Thread.Sleep(1500);
+                Thread.Sleep(1500);
                 string links = test ? (string)data["links"] : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 bool registry = false;
                 // Registry entries are refreshed only if the existing uninstall key points to this
                 // same folder.
-                if (!test) using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Package.Key)) registry = key != null && string.Equals(key.GetValue("InstallLocation") as string, target, StringComparison.OrdinalIgnoreCase);
+                if (!test) using (var key = Registry.CurrentUser.OpenSubKey(Package.Key)) registry = key != null && string.Equals(key.GetValue("InstallLocation") as string, target, StringComparison.OrdinalIgnoreCase);
                 Package.Install(target, null, links, registry, message => File.AppendAllText(log, message + Environment.NewLine));
                 if (File.Exists(failure)) File.Delete(failure);
                 // In test mode the app restarts unless noRestart is true; outside test mode it
